@@ -1,11 +1,34 @@
 using Avalonia;
 using Avalonia.Controls;
+using Avalonia.Controls.ApplicationLifetimes;
 using Avalonia.Controls.Documents;
 using Avalonia.Interactivity;
+using Avalonia.Markup.Xaml.Styling;
 using Avalonia.Media;
+using Avalonia.Themes.Fluent;
 using Avalonia.Threading;
 
 namespace RenommageFacile;
+
+/// <summary>L'application : le thème Fluent, celui de la grille, les réglages et la fenêtre principale.</summary>
+public sealed class App : Application
+{
+    public override void Initialize()
+    {
+        Styles.Add(new FluentTheme());
+        Styles.Add(new StyleInclude(new System.Uri("avares://RenommageFacile/")) { Source = new System.Uri("avares://Avalonia.Controls.DataGrid/Themes/Fluent.xaml") });
+    }
+
+    public override void OnFrameworkInitializationCompleted()
+    {
+        var reglages = Moteur.Reglages.Charger();
+        // --theme <code> passe avant le thème des réglages, sans le changer.
+        Themes.Appliquer(Program.Option(Program.Arguments, "--theme") ?? reglages.Theme);
+        if (ApplicationLifetime is IClassicDesktopStyleApplicationLifetime bureau)
+            bureau.MainWindow = new FenetrePrincipale(reglages);
+        base.OnFrameworkInitializationCompleted();
+    }
+}
 
 /// <summary>Une règle de l'onglet « Règles », avec sa case.</summary>
 public sealed class LigneRegle

@@ -398,7 +398,7 @@ public sealed class EditeurRegle : Window
             {
                 var f = await Boites.Enregistrer(this, "Enregistrer le tableau", "correspondances.csv", "csv", "CSV");
                 if (f is not null)
-                    File.WriteAllText(f, string.Join("\r\n", corres.Paires().Select(p => $"\"{p.Reference.Replace("\"", "\"\"")}\";\"{p.Nouveau.Replace("\"", "\"\"")}\"")), new UTF8Encoding(true));
+                    File.WriteAllText(f, string.Join("\r\n", corres.Paires().Select(p => $"\"{p.De.Replace("\"", "\"\"")}\";\"{p.Vers.Replace("\"", "\"\"")}\"")), new UTF8Encoding(true));
             }));
 
         // Pour un script : exemples, vérification et balises.

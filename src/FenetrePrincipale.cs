@@ -1281,7 +1281,7 @@ public sealed class FenetrePrincipale : Window
     /// With suite the rules are appended and the current preset name stays; otherwise they replace
     /// the list and the name changes.
     /// </summary>
-    public void RemplacerRegles(List<Regle> l, string nom, bool suite = false)
+    public void RemplacerRegles(List<Regle> l, string? nom = null, bool suite = false)
     {
         if (!suite)
             Regles.Clear();
@@ -1885,6 +1885,8 @@ public sealed class FenetrePrincipale : Window
     private async Task Demarrage()
     {
         string[] args = Program.Arguments;
+        // La fenêtre finit de s'ouvrir avant qu'on puisse la fermer.
+        await Task.Yield();
         // Logo mode only writes the logo files to the given folder and quits.
         if (Program.Option(args, "--logo") is { } dossier)
         {

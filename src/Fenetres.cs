@@ -451,7 +451,7 @@ namespace RenommageFacile
             foreach (var b in boutons.Children.OfType<Button>()) b.HorizontalAlignment = HorizontalAlignment.Stretch;
             var global = new DockPanel { Margin = new Avalonia.Thickness(14) };
             DockPanel.SetDock(boutons, Dock.Right);
-            var cadre = new Border { Padding = new Avalonia.Thickness(10), Margin = new Avalonia.Thickness(0, 10, 0, 0), CornerRadius = new CornerRadius(6), Child = apercu, MinHeight = 90 };
+            var cadre = new Border { Padding = new Avalonia.Thickness(10), Margin = new Avalonia.Thickness(0, 10, 0, 0), CornerRadius = new Avalonia.CornerRadius(6), Child = apercu, MinHeight = 90 };
             Themes.Lier(cadre, Border.BackgroundProperty, "hx.Vue");
             DockPanel.SetDock(cadre, Dock.Bottom);
             global.Children.Add(boutons);

@@ -59,13 +59,13 @@ public static class Program
         // Mode diagnostic : RenommageFacile --essai <dossier>
         if (args.Length >= 2 && args[0] == "--essai")
         {
-            AttachConsole(-1);                  // sortie visible dans la console appelante (comme /aide)
+            if (OperatingSystem.IsWindows()) AttachConsole(-1);                  // sortie visible dans la console appelante (comme /aide)
             return Essais.Lancer(args[1]);
         }
 
         if (A(args, "/aide", "--aide", "/?", "-h", "--help"))
         {
-            AttachConsole(-1);
+            if (OperatingSystem.IsWindows()) AttachConsole(-1);
             Console.WriteLine(Aide);
             return 0;
         }
@@ -73,7 +73,7 @@ public static class Program
         // Mode en ligne de commande : pas de fenêtre Avalonia.
         if (A(args, "/silencieux", "--silencieux", "/silent"))
         {
-            AttachConsole(-1);
+            if (OperatingSystem.IsWindows()) AttachConsole(-1);
             return Silencieux(args);
         }
 

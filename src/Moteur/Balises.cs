@@ -298,8 +298,8 @@ public sealed class Balises
         {
             // Invariant culture keeps '.' as the decimal point whatever the user's locale. South
             // and west come out negative.
-            v["photo_latitude"] = geo.Value.Latitude.ToString("0.000000", CultureInfo.InvariantCulture);
-            v["photo_longitude"] = geo.Value.Longitude.ToString("0.000000", CultureInfo.InvariantCulture);
+            v["photo_latitude"] = geo.Latitude.ToString("0.000000", CultureInfo.InvariantCulture);
+            v["photo_longitude"] = geo.Longitude.ToString("0.000000", CultureInfo.InvariantCulture);
         }
 
         IptcDirectory? iptc = dirs.OfType<IptcDirectory>().FirstOrDefault();

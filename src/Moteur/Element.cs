@@ -4,7 +4,7 @@ using System.IO;
 namespace RenommageFacile.Moteur;
 
 /// <summary>L'état d'un élément dans la liste.</summary>
-public enum Etat { Vide, Pret, Avertissement, Renomme, Echec, Inchange }
+public enum Etat { Attente, Pret, Avertissement, Renomme, Echec, Inchange }
 
 /// <summary>Un élément de la liste des noms, avec sa case à cocher.</summary>
 public sealed class Element : INotifyPropertyChanged

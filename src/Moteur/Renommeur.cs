@@ -88,13 +88,13 @@ public static class Renommeur
         try
         {
             // Forward slashes are accepted as separators.
-            nouveau = nouveau.Replace('/', '\\');
+            nouveau = nouveau.Replace('/', '\\').Replace('\\', Path.DirectorySeparatorChar);
             // Un nom renvoyé par une balise ({chemin}, {CHEMIN}) peut être un
             // chemin complet : c'est lui que l'on prend alors, pas le dossier du fichier.
             if (Path.IsPathFullyQualified(nouveau)) return Path.GetFullPath(nouveau);
             // A relative name with a separator is resolved, e.g. folder C:\a with "..\b\x.txt"
             // gives C:\b\x.txt. A plain name is only combined.
-            return nouveau.Contains('\\') ? Path.GetFullPath(Path.Combine(e.Dossier, nouveau)) : Path.Combine(e.Dossier, nouveau);
+            return nouveau.Contains(Path.DirectorySeparatorChar) ? Path.GetFullPath(Path.Combine(e.Dossier, nouveau)) : Path.Combine(e.Dossier, nouveau);
         }
         catch { return Path.Combine(e.Dossier, nouveau); }
     }
@@ -185,7 +185,7 @@ public static class Renommeur
             return reglages.Ecraser ? Remplace : "Un fichier porte déjà ce nom";
 
         // Ne pas mettre un dossier dans lui-même
-        if (e.EstDossier && e.NouveauChemin.StartsWith(e.Chemin + "\\", StringComparison.OrdinalIgnoreCase))
+        if (e.EstDossier && e.NouveauChemin.StartsWith(e.Chemin + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase))
             return "Un dossier ne peut pas aller dans lui-même";
 
         return null;
@@ -266,7 +266,7 @@ public static class Renommeur
         // L'ordre : d'abord les fichiers les plus enfoncés dans un dossier,
         // puis les plus hauts dans l'arborescence. Ainsi un dossier part bien
         // avec tout ce qu'il contient sur le disque.
-        var enAttente = aFaire.OrderByDescending(e => e.Chemin.Count(c => c == '\\')).ThenBy(e => e.EstDossier ? 1 : 0).ToList();
+        var enAttente = aFaire.OrderByDescending(e => e.Chemin.Count(c => c == Path.DirectorySeparatorChar)).ThenBy(e => e.EstDossier ? 1 : 0).ToList();
         // Pour accompagner en route les fichiers d'un dossier, on garde l'ancien
         // et le nouveau chemin de chaque élément.
         var sources = new Dictionary<string, Element>(StringComparer.OrdinalIgnoreCase);
@@ -280,8 +280,8 @@ public static class Renommeur
         {
             // The trailing backslash keeps "C:\a" from matching "C:\ab\x". Only true children of
             // the folder are re-keyed.
-            string a = avant.TrimEnd('\\') + "\\";
-            string b = apres.TrimEnd('\\') + "\\";
+            string a = avant.TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
+            string b = apres.TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
             foreach (var k in sources.Keys.Where(k => k.StartsWith(a, StringComparison.OrdinalIgnoreCase)).ToList())
             {
                 var e = sources[k];
@@ -419,7 +419,7 @@ public static class Renommeur
     /// The result is "~rf" plus 11 hex digits from a new GUID, with ".tmp" added, in the parent
     /// folder. The trailing backslash is trimmed so a folder path still yields its parent.
     /// </summary>
-    private static string Provisoire(string chemin) => Path.Combine(Path.GetDirectoryName(chemin.TrimEnd('\\'))!, ("~rf" + Guid.NewGuid().ToString("N"))[..14] + ".tmp");
+    private static string Provisoire(string chemin) => Path.Combine(Path.GetDirectoryName(chemin.TrimEnd(Path.DirectorySeparatorChar))!, ("~rf" + Guid.NewGuid().ToString("N"))[..14] + ".tmp");
 
     /// <summary>
     /// Crée les dossiers manquants jusqu'à la cible et les mémorise :
@@ -452,7 +452,7 @@ public static class Renommeur
         {
             // A leading backslash is trimmed because Path.Combine would treat "\x" as rooted and
             // drop the copy folder.
-            string cible = Path.GetFullPath(Path.Combine(racine, e.NouveauNom.TrimStart('\\')));
+            string cible = Path.GetFullPath(Path.Combine(racine, e.NouveauNom.Replace('\\', Path.DirectorySeparatorChar).TrimStart(Path.DirectorySeparatorChar)));
             bool copieDossier = false;
             try
             {
@@ -460,7 +460,7 @@ public static class Renommeur
                 if (string.Equals(cible, e.Chemin, StringComparison.OrdinalIgnoreCase)) throw new IOException("La copie irait sur l'original");
                 // The copy folder sits inside the folder being copied, so CopierDossier would keep
                 // meeting its own output.
-                if (e.EstDossier && (racine + "\\").StartsWith(e.Chemin.TrimEnd('\\') + "\\", StringComparison.OrdinalIgnoreCase))
+                if (e.EstDossier && (racine + Path.DirectorySeparatorChar).StartsWith(e.Chemin.TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase))
                     throw new IOException("Le dossier des copies est dans ce dossier (la copie ne finirait jamais)");
                 if (Directory.Exists(cible))
                     throw new IOException("Un dossier porte déjà ce nom (un dossier n'est jamais remplacé)");
@@ -598,13 +598,13 @@ public static class Renommeur
     /// <summary>Met la liste à jour quand un dossier contenant des fichiers listés bouge.</summary>
     private static void Suivre(IList<Element> elements, string avant, string apres)
     {
-        string a = avant.TrimEnd('\\') + "\\";
+        string a = avant.TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
         foreach (var e in elements)
             if (e.Chemin.StartsWith(a, StringComparison.OrdinalIgnoreCase))
             {
                 // Paths inside the moved folder are rebuilt, and each target is recomputed from
                 // the element's pending name.
-                e.Chemin = apres.TrimEnd('\\') + "\\" + e.Chemin.Substring(a.Length);
+                e.Chemin = apres.TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar + e.Chemin.Substring(a.Length);
                 e.NouveauChemin = Chemin(e, e.NouveauNom);
             }
     }
@@ -634,7 +634,7 @@ public static class Renommeur
         foreach (var d in Directory.GetDirectories(source)) CopierDossier(d, Path.Combine(cible, Path.GetFileName(d)));
     }
 
-    private static void Jeter(string chemin, bool corbeille)
+    internal static void Jeter(string chemin, bool corbeille)
     {
         bool dossier = Directory.Exists(chemin);
         // The recycle bin is used only on Windows. Elsewhere, deletion is permanent even when the
