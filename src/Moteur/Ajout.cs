@@ -38,7 +38,7 @@ public static class Ajout
             {
                 string dossier = Path.GetFullPath(Path.GetDirectoryName(entree) is { Length: > 0 } d ? d : ".");
                 if (!Directory.Exists(dossier)) continue;
-                foreach (string p in Trier(Directory.EnumerateFileSystemEntries(dossier).Where(x => Masques.Correspond(Path.GetFileName(x), nom))))
+                foreach (string p in Trier(Directory.EnumerateFileSystemEntries(dossier).Where(x => Masques.Correspond(Path.GetFileName(x), nom) && Visible(x, f))))
                     foreach (string x in Un(p, f, fin)) yield return x;
             }
             else foreach (string x in Un(Path.GetFullPath(entree), f, fin)) yield return x;

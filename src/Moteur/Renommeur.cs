@@ -141,7 +141,7 @@ public static class Renommeur
     private static string? Probleme(Element e, Dictionary<string, int> parCible, HashSet<string> partants, Reglages reglages)
     {
         string nom = Path.GetFileName(e.NouveauChemin);
-        if (string.IsNullOrWhiteSpace(nom)) return "Le nouveau nom est vide";
+        if (string.IsNullOrWhiteSpace(nom) || string.IsNullOrWhiteSpace(e.NouveauNom)) return "Le nouveau nom est vide";
         string nouveau = e.NouveauNom.Replace('/', '\\');
 
         // Caractères interdits (par bloc, pour les noms déplacés avec {chemin})
@@ -521,6 +521,8 @@ public static class Renommeur
         var depart = new HashSet<string>(inverse.Select(p => p[1]), StringComparer.OrdinalIgnoreCase);
         var provisoires = new Dictionary<string[], string>();
         var restant = new List<string[]>();
+        // Un élément déjà remis en place ne doit pas être repris par une paire suivante (échanges).
+        var remis = new HashSet<Element>();
 
         // Un chemin qu'un autre fichier de l'opération doit reprendre se libère d'abord
         foreach (var p in inverse)
@@ -553,8 +555,9 @@ public static class Renommeur
                 res.Reussis++;
                 if (elements != null)
                 {
-                    foreach (var e in elements.Where(e => string.Equals(e.Chemin, p[1], StringComparison.OrdinalIgnoreCase)))
+                    foreach (var e in elements.Where(e => !remis.Contains(e) && string.Equals(e.Chemin, p[1], StringComparison.OrdinalIgnoreCase)).ToList())
                     {
+                        remis.Add(e);
                         e.Chemin = p[0];
                         e.NouveauNom = e.Nom;
                         e.NouveauChemin = e.Chemin;
