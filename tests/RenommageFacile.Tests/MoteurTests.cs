@@ -84,6 +84,25 @@ public class MoteurTests
     }
 
     [Fact]
+    public void AnnulationEnPlusieursFois()
+    {
+        string d = Outils.Dossier();
+        Outils.Fichier(d, "a.txt", "a"); Outils.Fichier(d, "b.txt", "b");
+        var l = Outils.Elements(Path.Combine(d, "a.txt"), Path.Combine(d, "b.txt"));
+        var op = Outils.Renommer(l, new Reglages(), Outils.R("inserer", ("texte", "z_"))).Operation!;
+        Outils.Fichier(d, "a.txt", "bouchon");
+        var res = Renommeur.Annuler(op, l);
+        // La paire bloquée reste pour plus tard ; l'autre est défaite.
+        Assert.Equal((1, 1), (res.Reussis, res.Echecs));
+        Assert.Contains("Un autre fichier porte déjà l'ancien nom", res.Erreurs[0]);
+        Assert.Equal((false, 1), (op.Annulee, op.Paires.Count));
+        File.Delete(Path.Combine(d, "a.txt"));
+        Assert.Equal(1, Renommeur.Annuler(op, l).Reussis);
+        Assert.True(op.Annulee);
+        Assert.Equal("a", File.ReadAllText(Path.Combine(d, "a.txt")));
+    }
+
+    [Fact]
     public void ModeCopieEtSonAnnulation()
     {
         string d = Outils.Dossier();
