@@ -122,24 +122,51 @@ public class FenetreReglesTests
     }
 
     [AvaloniaFact]
-    public async Task ApercuRenommageEtAnnulation()
+    public async Task Apercu()
     {
         var f = await AvecFichiers();
-        string d = f.Fichiers[0].Dossier;
         await Coller(f, R("inserer", ("texte", "x"), ("ou", "remplacer")));
-        // L'aperçu se fait tout seul ; les doublons sont signalés.
+        // L'aperçu se fait tout seul ; F5 vérifie aussi les noms : les doublons sont signalés.
         await Fenetre.Jusqua(() => f.Fichiers.All(e => e.NouveauNom == "x.jpg"));
         f.Touche(Key.F5);
         await Fenetre.Jusqua(() => f.Fichiers.All(e => e.Etat == Etat.Avertissement));
         Assert.Equal("Deux fichiers auraient le même nouveau nom", f.Fichiers[0].Message);
         Assert.Contains(f.GetLogicalDescendants().OfType<TextBlock>(), t => t.Text?.Contains("3 à vérifier") == true);
+        f.Close();
+    }
 
-        // F6 : corriger les doublons, puis renommer.
+    [AvaloniaFact]
+    public async Task RenommerEtModeCopie()
+    {
+        var f = await AvecFichiers();
+        string d = f.Fichiers[0].Dossier;
+        await Coller(f, R("inserer", ("texte", "x"), ("ou", "remplacer")));
+        // F6 : des doublons ; on les corrige, puis on renomme.
         f.Touche(Key.F6);
         await f.Repondre("Corriger les doublons");
         await Fenetre.Jusqua(() => File.Exists(Path.Combine(d, "x (3).jpg")));
         Assert.Equal(["x (2).jpg", "x (3).jpg", "x.jpg"], Directory.GetFiles(d).Select(Path.GetFileName).Order());
 
+        // Mode copie : les copies ont les nouveaux noms, les originaux restent.
+        string copies = Outils.Dossier("copies");
+        f.Reg.ModeCopie = copies;
+        f.Menu("Règles", "Enlever toutes les règles");
+        await Coller(f, R("inserer", ("texte", "c_")));
+        f.Touche(Key.F6);
+        await Fenetre.Jusqua(() => Directory.GetFiles(copies).Length == 3);
+        Assert.True(File.Exists(Path.Combine(copies, "c_x (2).jpg")));
+        Assert.Equal(3, Directory.GetFiles(d).Length);
+        f.Close();
+    }
+
+    [AvaloniaFact]
+    public async Task AnnulerEtHistorique()
+    {
+        var f = await AvecFichiers();
+        string d = f.Fichiers[0].Dossier;
+        await Coller(f, R("inserer", ("texte", "x_")));
+        await f.Renommer();
+        Assert.True(File.Exists(Path.Combine(d, "x_IMG_1.jpg")));
         // Ctrl+Maj+Z défait ; l'historique le garde et se vide.
         f.Touche(Key.Z, RawInputModifiers.Control | RawInputModifiers.Shift);
         Assert.Contains("Défaire ceci ?", await f.Repondre("Défaire"));
@@ -153,16 +180,6 @@ public class FenetreReglesTests
         await h.Repondre("Vider");
         Assert.Empty(Historique.Liste);
         h.Cliquer("Fermer");
-
-        // Mode copie : les originaux restent.
-        string copies = Outils.Dossier("copies");
-        f.Reg.ModeCopie = copies;
-        f.Menu("Règles", "Enlever toutes les règles");
-        await Coller(f, R("inserer", ("texte", "c_")));
-        f.Touche(Key.F6);
-        await Fenetre.Jusqua(() => Directory.GetFiles(copies).Length == 3);
-        Assert.Equal(3, Directory.GetFiles(d).Length);
-        Assert.True(File.Exists(Path.Combine(d, "IMG_1.jpg")));
         f.Close();
     }
 
@@ -221,19 +238,28 @@ public class FenetreReglesTests
         Assert.True(f.Fichiers[0].NomManuel);
         Assert.Equal("à la main.jpg", f.Fichiers[0].NouveauNom);
         f.Menu("Liste", "Enlever de la liste", "Les décochés");
-        Assert.Equal(2, f.Fichiers.Count);
+        Assert.Equal(["IMG_4.jpg", "IMG_3.jpg"], f.Fichiers.Select(e => e.Nom));
+        f.Close();
+    }
+
+    [AvaloniaFact]
+    public async Task Exports()
+    {
+        var f = await AvecFichiers(2);
         await Boites.MettrePressePapiers(f, "un.jpg\r\ndeux.jpg\r\n");
         f.Menu("Exporter", "Coller des nouveaux noms (un par ligne)");
         await Fenetre.Jusqua(() => f.Fichiers[1].NouveauNom == "deux.jpg");
         f.Menu("Exporter", "Copier les noms et nouveaux noms (pour Correspondances)");
-        Assert.Equal("IMG_4.jpg\tun.jpg\r\nIMG_3.jpg\tdeux.jpg", await f.PressePapiers());
+        Assert.Equal("IMG_1.jpg\tun.jpg\r\nIMG_2.jpg\tdeux.jpg", await f.PressePapiers());
+        f.Menu("Exporter", "Copier les nouveaux noms");
+        Assert.Equal("un.jpg\r\ndeux.jpg", await f.PressePapiers());
         f.Menu("Exporter", "Copier tout le tableau (pour Excel)");
         Assert.StartsWith("État\tNom\tNouveau nom", await f.PressePapiers());
         f.Close();
     }
 
     [AvaloniaFact]
-    public async Task OptionsEtAffichage()
+    public async Task Options()
     {
         var f = await AvecFichiers(1);
         await Coller(f, R("casse", ("mode", "maj")));
@@ -255,7 +281,13 @@ public class FenetreReglesTests
         reglages.Cliquer("Fermer");
         await Fenetre.Jusqua(() => !f.OwnedWindows.Any(w => w.IsVisible));
         Assert.True(Reglages.Charger().FermerApres);
+        f.Close();
+    }
 
+    [AvaloniaFact]
+    public async Task AffichageEtAide()
+    {
+        var f = await Fenetre.Ouvrir();
         f.Menu("Affichage", "Thème", "Clair");
         Assert.Equal("clair", Reglages.Charger().Theme);
         Assert.Equal(Avalonia.Media.Colors.White, ((Avalonia.Media.ISolidColorBrush)Themes.Pinceau("hx.Fond")).Color);
