@@ -20,12 +20,17 @@ public static class Boites
         catch { return null; }
     }
 
-    public static Window Fenetre(string titre, double largeur, double hauteur, bool redimensionnable) =>
-        Themes.Lier(new Window
+    public static Window Fenetre(string titre, double largeur, double hauteur, bool redimensionnable)
+    {
+        var w = new Window
         {
             Title = titre, Width = largeur, Height = hauteur, CanResize = redimensionnable, Icon = Icone(),
             ShowInTaskbar = false, WindowStartupLocation = WindowStartupLocation.CenterOwner,
-        }, Window.BackgroundProperty, "hx.Fond");
+        };
+        // Une fenêtre mise à la hauteur de son contenu oublie la hauteur donnée.
+        w.PropertyChanged += (_, e) => { if (e.Property == Window.SizeToContentProperty && w.SizeToContent.HasFlag(SizeToContent.Height)) w.ClearValue(Window.HeightProperty); };
+        return Themes.Lier(w, Window.BackgroundProperty, "hx.Fond");
+    }
 
     public static TextBlock Texte(string texte, double taille, bool gras, string cleCouleur) =>
         Themes.Lier(new TextBlock { Text = texte, FontSize = taille, FontWeight = gras ? FontWeight.SemiBold : FontWeight.Normal, TextWrapping = TextWrapping.Wrap },
