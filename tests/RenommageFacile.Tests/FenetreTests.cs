@@ -328,7 +328,8 @@ public class FenetreLigneDeCommandeTests
         string d = Outils.Dossier("ajout");
         string a = Outils.Fichier(d, "a.txt");
         var f = await Fenetre.Ouvrir();
-        await Fenetre.Attendre(300);
+        // Le tube s'ouvre quand la fenêtre s'affiche ; on lui laisse le temps d'écouter.
+        await Fenetre.Attendre(1500);
         Assert.Equal(0, Program.Main(["/ajouter", a]));
         await Fenetre.Jusqua(() => f.Fichiers.Count == 1);
         f.Close();
