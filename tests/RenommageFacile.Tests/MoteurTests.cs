@@ -193,12 +193,35 @@ public class MoteurTests
         }
         using (var t = TagLib.File.Create(wav)) { t.Tag.Title = "Chanson"; t.Tag.Performers = ["Artiste"]; t.Save(); }
 
+        string jpg = Path.Combine(d, "photo.jpg");
+        File.WriteAllBytes(jpg, Jpeg());
+
         var reg = new Reglages();
+        var photo = Outils.Elements(jpg);
+        Renommeur.Apercu(photo, [Outils.R("inserer", ("ou", "remplacer"), ("texte", ":Photo_Date(yyyy-mm-dd hh.nn): :Photo_Latitude: :Photo_Longitude:"))], reg, new Balises(reg));
+        Assert.Equal("2021-07-14 10.30 45.500000 -73.570000.jpg", photo[0].NouveauNom);
         var l = Outils.Elements(docx, Path.Combine(d, "m.eml"), wav);
         Renommeur.Apercu(l, [Outils.R("inserer", ("ou", "remplacer"), ("texte",
             ":Doc_Titre::Courriel_Sujet::Audio_Artiste: - :Audio_Titre: :Audio_DureeSecondes:s :Doc_Auteur::Courriel_De:"))], reg, new Balises(reg));
         Assert.Equal(["Bilan -  s Léa.docx", "été -  s Paul p@x.fr.eml", "Artiste - Chanson 1s .wav"], l.Select(e => e.NouveauNom));
         reg.BalisesActives = false;
         Assert.Equal(":Fichier_Nom:.txt", Renommeur.Essayer("a.txt", [Outils.R("inserer", ("texte", ":Fichier_Nom:"), ("ou", "remplacer"))], reg, new Balises(reg)));
+    }
+
+    /// <summary>Une photo JPEG réduite à son EXIF : la date de prise de vue et la position GPS.</summary>
+    static byte[] Jpeg()
+    {
+        var t = new MemoryStream();
+        var w = new BinaryWriter(t);
+        void Entree(ushort tag, ushort sorte, int nombre, int valeur) { w.Write(tag); w.Write(sorte); w.Write(nombre); w.Write(valeur); }
+        w.Write("II"u8); w.Write((short)42); w.Write(8);
+        w.Write((short)2); Entree(0x8769, 4, 1, 38); Entree(0x8825, 4, 1, 56); w.Write(0);
+        w.Write((short)1); Entree(0x9003, 2, 20, 110); w.Write(0);
+        w.Write((short)4); Entree(1, 2, 2, 'N'); Entree(2, 5, 3, 130); Entree(3, 2, 2, 'W'); Entree(4, 5, 3, 154); w.Write(0);
+        w.Write("2021:07:14 10:30:00\0"u8);
+        foreach (int n in new[] { 45, 30, 0, 73, 34, 12 }) { w.Write(n); w.Write(1); }
+        byte[] tiff = t.ToArray();
+        int longueur = 2 + 6 + tiff.Length;
+        return [0xFF, 0xD8, 0xFF, 0xE1, (byte)(longueur >> 8), (byte)longueur, .. "Exif\0\0"u8, .. tiff, 0xFF, 0xD9];
     }
 }
