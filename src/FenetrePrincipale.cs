@@ -1702,7 +1702,9 @@ public sealed class FenetrePrincipale : Window
             // is. Example: files 0 and 1 selected and moved up do not move at all.
             if (j < 0 || j >= Fichiers.Count || sel.Contains(Fichiers[j]))
                 continue;
-            Fichiers.Move(i, j);
+            // La grille ne suit pas un Move : on enlève puis on remet.
+            Fichiers.RemoveAt(i);
+            Fichiers.Insert(j, e);
         }
         // Selection is rebuilt from the saved list once the moves are done.
         Grille.SelectedItems.Clear();
@@ -1739,6 +1741,8 @@ public sealed class FenetrePrincipale : Window
         if (occupe)
             return null;
         occupe = true;
+        // Un aperçu planifié ne doit pas repasser sur les noms déjà renommés.
+        minuterie.Stop();
         // On attend l'aperçu en cours pour ne pas avoir deux qui tournent à la fois.
         await verrou.WaitAsync();
         Resultat res;
@@ -1913,8 +1917,10 @@ public sealed class FenetrePrincipale : Window
             }
             catch (Exception x)
             {
-                // A preset that cannot be read is reported, and the files are still added.
+                // A preset that cannot be read is reported, and the files are still added, but not
+                // renamed with rules the user did not name.
                 await Boites.Message(this, "Préréglage", x.Message);
+                renommer = null;
             }
         }
         var chemins = Program.Fichiers(args);

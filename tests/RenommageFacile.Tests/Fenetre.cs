@@ -24,9 +24,15 @@ public static class Fenetre
     {
         // Une fenêtre laissée ouverte par un essai raté écouterait encore le tube.
         foreach (var w in ouvertes) w.Close();
-        typeof(Program).GetProperty(nameof(Program.Arguments))!.SetValue(null, args);
         File.Delete(Path.Combine(Reglages.DossierDonnees, "reglages.json"));
         File.Delete(Path.Combine(Reglages.DossierDonnees, "dernieres-regles.rfp"));
+        return await Rouvrir(args);
+    }
+
+    /// <summary>La fenêtre avec ces arguments, et les réglages et les règles gardés à la dernière fermeture.</summary>
+    public static async Task<FenetrePrincipale> Rouvrir(params string[] args)
+    {
+        typeof(Program).GetProperty(nameof(Program.Arguments))!.SetValue(null, args);
         var f = new FenetrePrincipale(Reglages.Charger());
         f.Show();
         ouvertes.Add(f);

@@ -2,6 +2,7 @@ using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
 using Avalonia.Input;
 using Avalonia.LogicalTree;
+using Avalonia.VisualTree;
 using RenommageFacile.Moteur;
 using Xunit;
 
@@ -228,6 +229,14 @@ public class FenetreReglesTests
         f.Menu("Liste", "Trier", "Par taille");
         f.Menu("Liste", "Trier", "Inverser l'ordre");
         Assert.Equal("IMG_4.jpg", f.Fichiers[0].Nom);
+        // Ctrl+Haut : la grille montre les lignes dans le nouvel ordre.
+        var ordre = f.Fichiers.ToList();
+        f.Grille.SelectedItem = ordre[2];
+        f.Touche(Key.Up, RawInputModifiers.Control);
+        await Fenetre.Attendre();
+        Element[] attendu = [ordre[0], ordre[2], ordre[1], ordre[3]];
+        Assert.Equal(attendu, f.Fichiers);
+        Assert.Equal(attendu, f.Grille.GetVisualDescendants().OfType<DataGridRow>().Where(r => r.IsVisible).OrderBy(r => r.Bounds.Y).Select(r => r.DataContext));
         f.Touche(Key.E, RawInputModifiers.Control);
         await f.Ecrire("JPG");
         Assert.Equal(4, f.Selection().Count);
@@ -351,6 +360,31 @@ public class FenetreLigneDeCommandeTests
         await Fenetre.Jusqua(() => !f.IsVisible);
         Assert.True(File.Exists(Path.Combine(d, "z_a.txt")));
         Assert.True(File.Exists(Path.Combine(d, "b.jpg")));
+    }
+
+    [AvaloniaFact]
+    public async Task RenommerAuLancementQuiNeVaPasJusquauBout()
+    {
+        string d = Outils.Dossier("lancement");
+        string a = Outils.Fichier(d, "a.txt"), b = Outils.Fichier(d, "b.txt");
+        Outils.Fichier(d, "z_b.txt");
+        string rfp = Path.Combine(d, "..", "r-" + Path.GetFileName(d) + ".rfp");
+        File.WriteAllText(rfp, Prereglages.Texte([Outils.R("inserer", ("texte", "z_"))]));
+        // b.txt ne peut pas prendre un nom déjà pris : la fenêtre reste ouverte, a.txt reste « Renommé ».
+        var f = await Fenetre.Ouvrir("/renommer", rfp, a, b);
+        await f.Repondre("OK");
+        await Fenetre.Attendre(400);
+        Assert.True(f.IsVisible);
+        Assert.Equal((Etat.Renomme, "z_a.txt"), (f.Fichiers[0].Etat, f.Fichiers[0].Nom));
+        f.Close();
+        // Un préréglage introuvable : les fichiers sont listés, rien n'est renommé avec les règles gardées.
+        string c = Outils.Fichier(d, "c.txt");
+        f = await Fenetre.Rouvrir("/renommer", Path.Combine(d, "absent.rfp"), c);
+        Assert.Contains("absent.rfp", await f.Repondre("OK"));
+        await Fenetre.Jusqua(() => f.Fichiers.Count == 1);
+        await Fenetre.Attendre(400);
+        Assert.True(f.IsVisible && File.Exists(c) && f.Regles.Count == 1);
+        f.Close();
     }
 
     [AvaloniaFact]
