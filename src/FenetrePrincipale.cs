@@ -70,8 +70,7 @@ public sealed class FenetrePrincipale : Window
     /// </summary>
     private readonly Avalonia.Threading.DispatcherTimer minuterie = new() { Interval = TimeSpan.FromMilliseconds(160) };
     /// <summary>
-    /// Lets only one preview or rename compute at a time; Apercu only tries it, Renommer waits for
-    /// it.
+    /// Lets only one preview or rename compute at a time; Apercu and Renommer wait for it.
     /// </summary>
     private readonly SemaphoreSlim verrou = new(1, 1);
     /// <summary>
@@ -1496,12 +1495,17 @@ public sealed class FenetrePrincipale : Window
         if (occupe)
             // Un renommage est en cours : il fait son propre calcul.
             return;
-        // Does not wait: if a preview is already computing, it is told to run once more and this
-        // call returns.
+        // If a preview is already computing, it is told to run once more and this call waits for
+        // it; if that pass has already computed this request, this call returns without computing.
         if (!await verrou.WaitAsync(0))
         {
             encore = true;
-            return;
+            await verrou.WaitAsync();
+            if (!encore)
+            {
+                verrou.Release();
+                return;
+            }
         }
         try
         {
