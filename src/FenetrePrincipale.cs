@@ -169,13 +169,16 @@ public sealed class FenetrePrincipale : Window
         MettreStatut();
         MontrerDetail();
 
-        // Each element that arrives is watched for changes of Coche; the empty-files hint follows
-        // the item count.
+        // Each element that arrives is watched for changes of Coche, once even when a sort clears
+        // the list and adds it back; the empty-files hint follows the item count.
         Fichiers.CollectionChanged += (_, e) =>
         {
             if (e.NewItems != null)
                 foreach (Element f in e.NewItems)
+                {
+                    f.PropertyChanged -= ElementChange;
                     f.PropertyChanged += ElementChange;
+                }
             if (e.OldItems != null)
                 foreach (Element f in e.OldItems)
                     f.PropertyChanged -= ElementChange;
@@ -1496,12 +1499,13 @@ public sealed class FenetrePrincipale : Window
             // Un renommage est en cours : il fait son propre calcul.
             return;
         // If a preview is already computing, it is told to run once more and this call waits for
-        // it; if that pass has already computed this request, this call returns without computing.
+        // it; if that pass has already computed this request, this call returns without computing,
+        // unless it asked for the names to be checked, which that pass may not have done.
         if (!await verrou.WaitAsync(0))
         {
             encore = true;
             await verrou.WaitAsync();
-            if (!encore)
+            if (!encore && !demande)
             {
                 verrou.Release();
                 return;
@@ -1871,8 +1875,12 @@ public sealed class FenetrePrincipale : Window
     public async Task AnnulerOperation(Operation op, bool message = true)
     {
         var liste = Fichiers.ToList();
-        // Works on a copy of the list; the elements are shared and are updated by the undo.
-        var res = await Task.Run(() => Renommeur.Annuler(op, liste));
+        // Works on a copy of the list; the elements are shared and are updated by the undo, so no
+        // preview runs meanwhile.
+        await verrou.WaitAsync();
+        Resultat res;
+        try { res = await Task.Run(() => Renommeur.Annuler(op, liste)); }
+        finally { verrou.Release(); }
         connus.Clear();
         foreach (Element e in Fichiers)
         {

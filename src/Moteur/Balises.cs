@@ -425,11 +425,11 @@ public sealed class Balises
             {
                 // Under an hour this shows whole minutes and seconds, 187 s giving "3:07". From
                 // one hour up it shows "1:02:05".
-                v["audio_duree"] = dur.TotalHours >= 1 ? dur.ToString("h\\:mm\\:ss") : $"{(int)dur.TotalMinutes}:{dur.Seconds:00}";
+                v["audio_duree"] = dur.TotalHours >= 1 ? $"{(int)dur.TotalHours}:{dur:mm\\:ss}" : $"{(int)dur.TotalMinutes}:{dur.Seconds:00}";
                 // Rounded to the nearest second: 187.6 s gives 188.
                 v["audio_dureesecondes"] = (int)Math.Round(dur.TotalSeconds);
                 // Also set for audio files, and always shown as h:mm:ss, for example "0:03:07".
-                v["video_duree"] = dur.ToString("h\\:mm\\:ss");
+                v["video_duree"] = $"{(int)dur.TotalHours}:{dur:mm\\:ss}";
             }
             M("audio_debit", p.AudioBitrate > 0 ? p.AudioBitrate : null);
             M("audio_frequence", p.AudioSampleRate > 0 ? p.AudioSampleRate : null);

@@ -49,8 +49,9 @@ namespace RenommageFacile.Moteur
             {
                 // Detection needs the file path. Without an element nothing is detected.
                 string? det = c.Element != null ? Signatures.Trouver(c.Element.Chemin) : null;
-                // When nothing is detected, the name is returned unchanged.
-                if (det == null) return B("garder") ? nom : nom;
+                // When nothing is detected, the name is returned unchanged with "garder"; otherwise
+                // the typed extension is used.
+                if (det == null && B("garder")) return nom;
                 // The current extension includes its dot and is compared without case.
                 var actuelle = Noms.Couper(nom, c).Item2;
                 // une extension déjà juste (ou du bon groupe, jpg/jpeg, tif/tiff) n'est pas re-coupée
@@ -61,7 +62,7 @@ namespace RenommageFacile.Moteur
                     return nom;
                 // The detected extension replaces the typed one. With "ajouter" it is appended:
                 // "photo.dat" becomes "photo.dat.jpg".
-                nouvelle = det;
+                nouvelle = det ?? nouvelle;
             }
 
             // Adding an empty extension leaves the name unchanged.

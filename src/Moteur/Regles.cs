@@ -96,17 +96,17 @@ public sealed class RegleCasse : Regle
                     while (fin < s.Length && Lettre(s[fin])) fin++;
                     string mot = s[i..fin];
 
-                    // Small words stay lowercase only after the first word. A word with a straight
+                    // Small words stay lowercase only after the first word. A word with an
                     // apostrophe never counts as small.
                     bool petit = S("mode") == "titre" && rang > 0
-                        && PetitsMots.Contains(mot.Split('\'', '’')[0]) && !mot.Contains('\'');
+                        && PetitsMots.Contains(mot.Split('\'', '’')[0]) && mot.IndexOfAny(['\'', '’']) < 0;
 
                     // Apostrophes : l'été → l'Été
                     bool fait = false;
                     // With l' and d', the letter after the apostrophe gets the capital: l'été
                     // becomes l'Été.
-                    if (S("mode") == "titre" && rang > 0 && (mot.StartsWith("l'", StringComparison.OrdinalIgnoreCase) || mot.StartsWith("d'", StringComparison.OrdinalIgnoreCase)))
-                        if (mot.Length > 2) { mot = char.ToLower(mot[0], ci) + "'" + char.ToUpper(mot[2], ci) + mot[3..]; fait = true; }
+                    if (S("mode") == "titre" && rang > 0 && mot.Length > 1 && mot[1] is '\'' or '’' && char.ToLower(mot[0], ci) is 'l' or 'd')
+                        if (mot.Length > 2) { mot = char.ToLower(mot[0], ci) + mot[1].ToString() + char.ToUpper(mot[2], ci) + mot[3..]; fait = true; }
 
                     sortie.Append(fait || petit ? mot : Premiere(mot, 0));
                     rang++;
@@ -241,9 +241,9 @@ public sealed class RegleNumeroter : Regle
             int len = I("longueur");
             if (B("auto"))
             {
-                // Auto length comes from the last number of the run. With debut 1, pas 1 and 150
-                // files, the last is 150, so the length is 3.
-                int longDemandee = Math.Max(1, Math.Abs(I("debut") + (long)I("pas") * Math.Max(0, total - 1)).ToString().Length);
+                // Auto length comes from the longer of the first and last numbers of the run. With
+                // debut 1, pas 1 and 150 files, the last is 150, so the length is 3.
+                int longDemandee = Math.Max(Math.Abs((long)I("debut")).ToString().Length, Math.Abs(I("debut") + (long)I("pas") * Math.Max(0, total - 1)).ToString().Length);
                 len = Math.Max(1, longDemandee);
             }
             // Padding uses the symbol that means zero in that system: 'a' for letters, the first

@@ -205,8 +205,8 @@ public static class Renommeur
         foreach (var e in elements.Where(x => x.Coche))
         {
             // An unchanged checked file keeps its current path, so nothing else may be renumbered
-            // onto it.
-            if (!e.Change) { pris.Add(e.Chemin); continue; }
+            // onto it. An empty name is left for Valider, since its target is only the folder.
+            if (!e.Change || string.IsNullOrWhiteSpace(e.NouveauNom)) { pris.Add(e.Chemin); continue; }
             string cible = e.NouveauChemin;
             // && binds tighter than ||. A target already claimed by an earlier element in this
             // pass is always renumbered, even when overwriting is allowed.
@@ -257,11 +257,11 @@ public static class Renommeur
             res.Erreurs.Add(e.Nom + " : sauté (" + e.Message + ")");
         }
         var aFaire = elements.Where(e => e.Coche && e.Change && !e.Bloque).ToList();
-        // Checked but unchanged elements count as skipped.
-        res.Sautes += elements.Count(e => e.Coche && !e.Change);
+        // Checked but unchanged elements count as skipped, except in copy mode, where they are copied.
+        if (sorte != "copie") res.Sautes += elements.Count(e => e.Coche && !e.Change);
         foreach (var e in elements.Where(e => e.Coche && !e.Change && e.ErreurRegle.Length == 0)) e.Etat = Etat.Inchange;
 
-        if (sorte == "copie") return Copier(elements, aFaire, reglages, op, res, progres);
+        if (sorte == "copie") return Copier(elements, aFaire, reglages, op, res, progres, confirmerEcrasement);
 
         // L'ordre : d'abord les fichiers les plus enfoncés dans un dossier,
         // puis les plus hauts dans l'arborescence. Ainsi un dossier part bien
@@ -271,6 +271,8 @@ public static class Renommeur
         // et le nouveau chemin de chaque élément.
         var sources = new Dictionary<string, Element>(StringComparer.OrdinalIgnoreCase);
         foreach (var e in enAttente) sources[e.Chemin] = e;
+        // A blocked element stays where it is, so its path stays taken.
+        foreach (var e in elements.Where(e => e.Coche && e.Change && e.Bloque)) sources[e.Chemin] = e;
         // « provisoires » indique où se trouve un élément physiquement en attendant
         var provisoires = new Dictionary<Element, string>();
         string Source(Element e) => provisoires.TryGetValue(e, out var p) ? p : e.Chemin;
@@ -383,9 +385,11 @@ public static class Renommeur
                 if (sources.TryGetValue(e.NouveauChemin, out var occupant) && occupant != e) continue;
                 enAttente.Remove(e);
                 // The path is removed from the map before the move, so any element whose target is
-                // this path is no longer held back on the next pass.
+                // this path is no longer held back on the next pass. A failed element is still
+                // there, so it takes its path back.
                 sources.Remove(Source(e));
                 Faire(e, Source(e), provisoires.ContainsKey(e));
+                if (e.Etat == Etat.Echec) sources[Source(e)] = e;
                 avance = true;
                 progres?.Report(++faits);
             }
@@ -400,7 +404,7 @@ public static class Renommeur
                 // The element is re-keyed under its temporary path, and Source(bloque) now returns
                 // that path for the later move.
                 try { Deplacer(Source(bloque), tmp, bloque.EstDossier); sources.Remove(Source(bloque)); provisoires[bloque] = tmp; sources[tmp] = bloque; }
-                catch (Exception ex) { enAttente.Remove(bloque); sources.Remove(Source(bloque)); Echec(bloque, ex); progres?.Report(++faits); }
+                catch (Exception ex) { enAttente.Remove(bloque); Echec(bloque, ex); progres?.Report(++faits); }
             }
         }
 
@@ -443,7 +447,7 @@ public static class Renommeur
     /// Mode copie : les fichiers cochés partent dans un dossier de destination,
     /// sous leur nouveau nom ; l'original ne bouge pas.
     /// </summary>
-    private static Resultat Copier(IList<Element> elements, List<Element> aFaire, Reglages reglages, Operation op, Resultat res, IProgress<int>? progres)
+    private static Resultat Copier(IList<Element> elements, List<Element> aFaire, Reglages reglages, Operation op, Resultat res, IProgress<int>? progres, Func<string, bool>? confirmerEcrasement)
     {
         string racine = Path.GetFullPath(reglages.ModeCopie);
         var occupes = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
@@ -454,6 +458,7 @@ public static class Renommeur
             // drop the copy folder.
             string cible = Path.GetFullPath(Path.Combine(racine, e.NouveauNom.Replace('\\', Path.DirectorySeparatorChar).TrimStart(Path.DirectorySeparatorChar)));
             bool copieDossier = false;
+            string? corbeille = null;
             try
             {
                 if (!occupes.Add(cible)) throw new IOException("Un autre fichier de la liste est déjà copié sous ce nom");
@@ -467,11 +472,20 @@ public static class Renommeur
                 if (File.Exists(cible))
                 {
                     if (!reglages.Ecraser || e.EstDossier) throw new IOException("Un fichier porte déjà ce nom");
-                    Jeter(cible, reglages.CorbeillePourEcrases);
+                    if (reglages.ConfirmerEcrasement && confirmerEcrasement != null && !confirmerEcrasement(cible))
+                        throw new IOException("Remplacement refusé");
+                    // As in a rename, the old file is kept aside until the copy is done.
+                    if (reglages.CorbeillePourEcrases) Jeter(cible, true);
+                    else { corbeille = Provisoire(cible); File.Move(cible, corbeille); }
                 }
                 CreerDossiers(Path.GetDirectoryName(cible)!, op);
                 if (e.EstDossier) { copieDossier = true; CopierDossier(e.Chemin, cible); }
                 else File.Copy(e.Chemin, cible);
+                if (corbeille != null)
+                {
+                    try { File.Delete(corbeille); }
+                    catch { res.Erreurs.Add(Path.GetFileName(cible) + " : l'ancien fichier est resté sous le nom " + Path.GetFileName(corbeille)); }
+                }
                 op.Paires.Add(new[] { e.Chemin, cible });
                 e.Etat = Etat.Renomme;
                 e.Message = "Copié vers " + cible;
@@ -480,8 +494,9 @@ public static class Renommeur
             catch (Exception ex)
             {
                 // Only a folder copy that actually started is removed. A file that already existed
-                // at the target is never deleted here.
+                // at the target is put back.
                 if (copieDossier) { try { Directory.Delete(cible, true); } catch { } }
+                if (corbeille != null) { try { File.Move(corbeille, cible); } catch { } }
                 e.Etat = Etat.Echec;
                 e.Message = Expliquer(ex);
                 res.Echecs++;
@@ -508,6 +523,9 @@ public static class Renommeur
                 try { Jeter(p[1], true); res.Reussis++; }
                 catch (Exception ex) { res.Echecs++; res.Erreurs.Add(Path.GetFileName(p[1]) + " : " + ex.Message); }
             }
+            // The folders the copy created go too, once empty.
+            foreach (var d in op.DossiersCrees.OrderByDescending(d => d.Length))
+                try { if (Directory.Exists(d) && !Directory.EnumerateFileSystemEntries(d).Any()) Directory.Delete(d); } catch { }
             op.Annulee = true;
             Historique.Enregistrer();
             return res;

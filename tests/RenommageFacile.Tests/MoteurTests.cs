@@ -81,6 +81,13 @@ public class MoteurTests
         Assert.Equal(3, Renommeur.Annuler(res.Operation!, l).Reussis);
         Assert.Equal("a", File.ReadAllText(Path.Combine(d, "a.txt")));
         Assert.Equal(Path.Combine(d, "a.txt"), l[0].Chemin);
+
+        // Un maillon qui échoue (x est un fichier) ou qui est bloqué garde sa place : rien n'est écrasé.
+        Outils.Fichier(d, "d.txt", "d"); Outils.Fichier(d, "x");
+        var chaine = new List<Element> { Manuel(Path.Combine(d, "a.txt"), "b.txt"), Manuel(Path.Combine(d, "b.txt"), "x/b.txt"), Manuel(Path.Combine(d, "c.txt"), "c?.txt"), Manuel(Path.Combine(d, "d.txt"), "c.txt") };
+        res = Renommeur.Renommer(chaine, new Reglages { Ecraser = true, CorbeillePourEcrases = false });
+        Assert.Equal((0, 3), (res.Reussis, res.Echecs));
+        Assert.Equal(["a", "b", "c", "d"], new[] { "a", "b", "c", "d" }.Select(n => File.ReadAllText(Path.Combine(d, n + ".txt"))));
     }
 
     [Fact]
@@ -117,6 +124,14 @@ public class MoteurTests
         Assert.Equal(1, Renommeur.Annuler(res.Operation).Reussis);
         Assert.False(File.Exists(Path.Combine(d, "copies", "x", "y", "a.txt")));
         Assert.True(res.Operation.Annulee);
+
+        // Un fichier déjà là n'est remplacé qu'après accord, et reste si la copie échoue.
+        string cible = Outils.Fichier(d, "copies/x/y/a.txt", "ancien");
+        reg.Ecraser = true; reg.CorbeillePourEcrases = false;
+        Assert.Contains("Remplacement refusé", Renommeur.Renommer(l, reg, _ => false).Erreurs[0]);
+        File.Delete(Path.Combine(d, "src", "a.txt"));
+        Assert.Equal(1, Renommeur.Renommer(l, reg, _ => true).Echecs);
+        Assert.Equal("ancien", File.ReadAllText(cible));
     }
 
     [Fact]

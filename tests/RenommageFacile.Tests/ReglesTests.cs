@@ -89,6 +89,12 @@ public class ReglesTests
         Assert.Equal("abab-c.txt", Renommeur.Essayer("ababc.txt", [r], reg, new Balises(reg)));
         r.Options["repere"] = "absent";
         Assert.Equal("abc.txt", Renommeur.Essayer("abc.txt", [r], reg, new Balises(reg)));
+        // Rien de trouvé dans le contenu, sans « ne rien faire » : l'extension écrite est prise.
+        Assert.Equal("a.bin", Renommeur.Essayer("a.dat", [Outils.R("extension", ("nouvelle", "bin"), ("detecter", "1"), ("garder", "0"))], reg, new Balises(reg)));
+        // À rebours de 10 à 1, la longueur automatique vient du plus long des deux bouts.
+        var compte = (RegleNumeroter)Outils.R("numeroter", ("debut", "10"), ("pas", "-1"), ("auto", "1"));
+        compte.Debut(10);
+        Assert.Equal("09", compte.Ecrire(9));
         Assert.Equal("Insérer « - » après « absent », extension comprise", Outils.R("inserer", ("texte", "-"), ("ou", "apres"), ("repere", "absent"), ("sauter", "0")).Resume());
     }
 }
