@@ -270,9 +270,8 @@ public static class Renommeur
         // Pour accompagner en route les fichiers d'un dossier, on garde l'ancien
         // et le nouveau chemin de chaque élément.
         var sources = new Dictionary<string, Element>(StringComparer.OrdinalIgnoreCase);
-        foreach (var e in enAttente) sources[e.Chemin] = e;
-        // A blocked element stays where it is, so its path stays taken.
-        foreach (var e in elements.Where(e => e.Coche && e.Change && e.Bloque)) sources[e.Chemin] = e;
+        // A blocked element is counted too: it stays where it is, so its path stays taken.
+        foreach (var e in elements.Where(e => e.Coche && e.Change)) sources[e.Chemin] = e;
         // « provisoires » indique où se trouve un élément physiquement en attendant
         var provisoires = new Dictionary<Element, string>();
         string Source(Element e) => provisoires.TryGetValue(e, out var p) ? p : e.Chemin;
