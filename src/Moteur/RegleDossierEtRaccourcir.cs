@@ -67,12 +67,12 @@ public sealed class RegleRaccourcir : Regle
         // This is the room left for text after the marker. It is never below 1, so a marker longer
         // than max gives a result longer than max. With max 60 and "…", 59 characters are kept;
         // "bouts" keeps 30 at the start and 29 at the end.
-        int marqueNb = Math.Max(1, max - marque.Length);
+        int reste = Math.Max(1, max - marque.Length);
         return S("garder") switch
         {
-            "fin" => marque + Droite(marqueNb),
-            "bouts" => Gauche(marqueNb - marqueNb / 2) + marque + Droite(marqueNb / 2),
-            _ => Gauche(marqueNb) + marque,
+            "fin" => marque + Droite(reste),
+            "bouts" => Gauche(reste - reste / 2) + marque + Droite(reste / 2),
+            _ => Gauche(reste) + marque,
         };
 
         string Gauche(int n)
