@@ -128,11 +128,11 @@ public sealed class CelluleNouveau : TextBlock
         if (e is null) return;
         var nouveau = e.NouveauNom ?? "";
         // Si la cible est dans un autre dossier : le chemin relatif au dossier d'origine.
-        var dossierOrigin = System.IO.Path.GetDirectoryName(e.NouveauChemin ?? "") ?? "";
+        var dossierCible = System.IO.Path.GetDirectoryName(e.NouveauChemin ?? "") ?? "";
         // When the target lies in another folder than Dossier (compared case-insensitively), show
         // it relative to Dossier: Dossier "C:\a" and target "C:\a\b\x.txt" give "b\x.txt". If that
         // fails, the plain new name stays.
-        if (!string.Equals(dossierOrigin, e.Dossier, System.StringComparison.OrdinalIgnoreCase)
+        if (!string.Equals(dossierCible, e.Dossier, System.StringComparison.OrdinalIgnoreCase)
             && e.NouveauChemin?.Length > 0)
         {
             try { nouveau = System.IO.Path.GetRelativePath(e.Dossier, e.NouveauChemin); } catch { }

@@ -429,10 +429,10 @@ public sealed class EditeurRegle : Window
         }
 
         if (boutons.Children.Count == 0) return t;
-        var pile2 = new StackPanel();
-        pile2.Children.Add(t);
-        pile2.Children.Add(boutons);
-        return pile2;
+        var pile = new StackPanel();
+        pile.Children.Add(t);
+        pile.Children.Add(boutons);
+        return pile;
     }
 
     private static Button Petit(string texte, Action a)

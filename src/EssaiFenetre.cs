@@ -113,11 +113,11 @@ internal static class EssaiFenetre
                 await f.Apercu();
                 f.Grille.SelectedIndex = 2;                     // une ligne sélectionnée pour la photo
                 await Capture(f, cap, fermer: false);
-                var ed3 = new EditeurRegle(null, f.Regles.Take(0).ToList(), f.Fichiers.ToList(), f.Reg, f.Bal);
+                var editeur = new EditeurRegle(null, f.Regles.Take(0).ToList(), f.Fichiers.ToList(), f.Reg, f.Bal);
                 // The second picture name comes from the capture path: "shot.png" gives
                 // "shot-regle.png".
-                ed3.Opened += async (_, _) => { await Task.Delay(1200); Photo(ed3, System.IO.Path.ChangeExtension(cap, null) + "-regle.png"); ed3.Close(); };
-                await ed3.ShowDialog(f);
+                editeur.Opened += async (_, _) => { await Task.Delay(1200); Photo(editeur, System.IO.Path.ChangeExtension(cap, null) + "-regle.png"); editeur.Close(); };
+                await editeur.ShowDialog(f);
             }
         }
         catch (Exception ex) { fautes++; r.AppendLine("ERREUR " + ex); }

@@ -73,23 +73,23 @@ internal static class Essais
             Verif(Essayer("photo.JPG", N("casse", ("mode", "aucun"), ("ext", "min"))), "photo.jpg", "Extension en minuscules");
             Verif(Essayer("l'école d'été.txt", N("casse")), "L'école D'été.txt", "Apostrophes gardées dans les mots");
             // --- Numéroter.
-	            var n2 = new List<Element> { new() { Chemin = @"C:\x\a.txt" }, new() { Chemin = @"C:\x\b.txt" }, new() { Chemin = @"C:\y\c.txt" } };
+	            var deuxDossiers = new List<Element> { new() { Chemin = @"C:\x\a.txt" }, new() { Chemin = @"C:\x\b.txt" }, new() { Chemin = @"C:\y\c.txt" } };
             // The list is reused by the following previews. Each expected result starts again from
             // a, b, c, so every preview works from the original names.
-            foreach (var e in n2) (e.NouveauNom, e.NouveauChemin) = (e.Nom, e.Chemin);
-            Moteur.Renommeur.Apercu(n2, new[] { N("numeroter", ("modele", " (#)"), ("ou", "suffixe")) }, reg, bal);
-            Verif(string.Join(",", n2.Select(e => e.NouveauNom)), "a (001).txt,b (002).txt,c (003).txt", "Numéroter avec un modèle");
-            Moteur.Renommeur.Apercu(n2, new[] { N("numeroter", ("remiseDossier", "1"), ("zeros", "0"), ("modele", "# "), ("ou", "prefixe")) }, reg, bal);
+            foreach (var e in deuxDossiers) (e.NouveauNom, e.NouveauChemin) = (e.Nom, e.Chemin);
+            Moteur.Renommeur.Apercu(deuxDossiers, new[] { N("numeroter", ("modele", " (#)"), ("ou", "suffixe")) }, reg, bal);
+            Verif(string.Join(",", deuxDossiers.Select(e => e.NouveauNom)), "a (001).txt,b (002).txt,c (003).txt", "Numéroter avec un modèle");
+            Moteur.Renommeur.Apercu(deuxDossiers, new[] { N("numeroter", ("remiseDossier", "1"), ("zeros", "0"), ("modele", "# "), ("ou", "prefixe")) }, reg, bal);
             // a and b share C:\x while c is in C:\y, so numbering restarts: 1, 2, 1.
-            Verif(string.Join(",", n2.Select(e => e.NouveauNom)), "1 a.txt,2 b.txt,1 c.txt", "Numéroter par dossier");
-            Moteur.Renommeur.Apercu(n2, new[] { N("numeroter", ("systeme", "romains"), ("modele", "#-"), ("debut", "4"), ("ou", "prefixe")) }, reg, bal);
-            Verif(string.Join(",", n2.Select(e => e.NouveauNom)), "IV-a.txt,V-b.txt,VI-c.txt", "Numéroter en chiffres romains");
-            Moteur.Renommeur.Apercu(n2, new[] { N("numeroter", ("systeme", "colonnes"), ("debut", "26"), ("modele", "#"), ("ou", "remplacer")) }, reg, bal);
+            Verif(string.Join(",", deuxDossiers.Select(e => e.NouveauNom)), "1 a.txt,2 b.txt,1 c.txt", "Numéroter par dossier");
+            Moteur.Renommeur.Apercu(deuxDossiers, new[] { N("numeroter", ("systeme", "romains"), ("modele", "#-"), ("debut", "4"), ("ou", "prefixe")) }, reg, bal);
+            Verif(string.Join(",", deuxDossiers.Select(e => e.NouveauNom)), "IV-a.txt,V-b.txt,VI-c.txt", "Numéroter en chiffres romains");
+            Moteur.Renommeur.Apercu(deuxDossiers, new[] { N("numeroter", ("systeme", "colonnes"), ("debut", "26"), ("modele", "#"), ("ou", "remplacer")) }, reg, bal);
             // Column letters: 26 → Z, 27 → AA, 28 → AB.
-            Verif(string.Join(",", n2.Select(e => e.NouveauNom)), "Z.txt,AA.txt,AB.txt", "Numéroter en lettres de colonnes");
-            Moteur.Renommeur.Apercu(n2, new[] { N("numeroter", ("pas", "-5"), ("debut", "100"), ("repeter", "2"), ("zeros", "0"), ("ou", "remplacer")) }, reg, bal);
+            Verif(string.Join(",", deuxDossiers.Select(e => e.NouveauNom)), "Z.txt,AA.txt,AB.txt", "Numéroter en lettres de colonnes");
+            Moteur.Renommeur.Apercu(deuxDossiers, new[] { N("numeroter", ("pas", "-5"), ("debut", "100"), ("repeter", "2"), ("zeros", "0"), ("ou", "remplacer")) }, reg, bal);
             // Each number is used twice before stepping by −5: 100, 100, 95.
-            Verif(string.Join(",", n2.Select(e => e.NouveauNom)), "100.txt,100.txt,95.txt", "Numéroter à rebours en répétant");
+            Verif(string.Join(",", deuxDossiers.Select(e => e.NouveauNom)), "100.txt,100.txt,95.txt", "Numéroter à rebours en répétant");
             var ch = (RegleNumeroter)N("numeroter", ("systeme", "chinois"));
             ch.Debut(1);
             Verif(ch.Ecrire(2024), "二千〇二十四", "Chiffres chinois de 2024");
@@ -121,13 +121,13 @@ internal static class Essais
             Verif(Essayer("Serie S01E02.mkv", N("regex", ("motif", @"[Ss](\d+)[Ee](\d+)"), ("remplacement", "${1}x$2"))), "Serie 01x02.mkv", "Expression régulière S01E02");
             Verif(Essayer("Fichier.TXT", N("script", ("code", @"nom = base.toUpperCase() + '_' + zeros(rang, 2) + ext.toLowerCase();"))), "FICHIER_01.txt", "Script JavaScript");
             Verifier(((RegleScript)N("script", ("code", "nom = ("))).Verifier() != null, "Script avec une erreur : erreur trouvée");
-            var na = new List<Element> { new() { Chemin = @"C:\x\a.txt" }, new() { Chemin = @"C:\x\b.txt" }, new() { Chemin = @"C:\x\c.txt" } };
+            var troisNoms = new List<Element> { new() { Chemin = @"C:\x\a.txt" }, new() { Chemin = @"C:\x\b.txt" }, new() { Chemin = @"C:\x\c.txt" } };
             // Two names for three files: the third keeps its own name.
-            Moteur.Renommeur.Apercu(na, new[] { N("liste", ("noms", "Un\nDeux")) }, reg, bal);
-            Verif(string.Join(",", na.Select(e => e.NouveauNom)), "Un.txt,Deux.txt,c.txt", "Liste de noms");
+            Moteur.Renommeur.Apercu(troisNoms, new[] { N("liste", ("noms", "Un\nDeux")) }, reg, bal);
+            Verif(string.Join(",", troisNoms.Select(e => e.NouveauNom)), "Un.txt,Deux.txt,c.txt", "Liste de noms");
             // Tab, semicolon and "=>" are all accepted as separators in one table.
-            Moteur.Renommeur.Apercu(na, new[] { N("correspondances", ("table", "a\tAlpha\nc;Charlie\nb => Bravo")) }, reg, bal);
-            Verif(string.Join(",", na.Select(e => e.NouveauNom)), "Alpha.txt,Bravo.txt,Charlie.txt", "Correspondances");
+            Moteur.Renommeur.Apercu(troisNoms, new[] { N("correspondances", ("table", "a\tAlpha\nc;Charlie\nb => Bravo")) }, reg, bal);
+            Verif(string.Join(",", troisNoms.Select(e => e.NouveauNom)), "Alpha.txt,Bravo.txt,Charlie.txt", "Correspondances");
             // "Un titre beaucoup…" is 18 characters. Adding "trop" would reach 22, over the
             // maximum of 20, so the cut stays at a word boundary.
             Verif(Essayer("Un titre beaucoup trop long pour rien.txt", N("raccourcir", ("max", "20"))), "Un titre beaucoup….txt", "Raccourcir sans couper un mot");
@@ -274,9 +274,9 @@ internal static class Essais
             // --- Exports.
 	            deuxFichiers = new() { Element.Depuis(Path.Combine(src, "a.txt")) };
             Moteur.Renommeur.Apercu(deuxFichiers, new[] { N("inserer", ("texte", "100% ")) }, reg, bal);
-            var secu = Moteur.Exports.Bat(deuxFichiers, false);
+            var texteBat = Moteur.Exports.Bat(deuxFichiers, false);
             // In a .bat file % starts a variable, so each % in a name must be written as %%.
-            Verifier(secu.Contains("ren \"") && secu.Contains("100%% a.txt"), "Script .bat (avec %% pour les %)");
+            Verifier(texteBat.Contains("ren \"") && texteBat.Contains("100%% a.txt"), "Script .bat (avec %% pour les %)");
             File.WriteAllText(Path.Combine(dossier, "liste.csv"), Moteur.Exports.CheminsEtNouveauxNoms(deuxFichiers));
             var lus = Moteur.Exports.LireCheminsEtNoms(Path.Combine(dossier, "liste.csv"));
             // The CSV keeps the name literally, with a single %.
@@ -357,9 +357,9 @@ internal static class Essais
 	            File.WriteAllText(Path.Combine(chaine, "a", "x.txt"), "A");
 	            File.WriteAllText(Path.Combine(chaine, "b", "x.txt"), "B");
 	            var avecCopie = new Reglages { ModeCopie = Path.Combine(chaine, "copies"), Ecraser = true };
-	            var deuxAvaries = new List<Element> { Element.Depuis(Path.Combine(chaine, "a", "x.txt")), Element.Depuis(Path.Combine(chaine, "b", "x.txt")) };
-	            Moteur.Renommeur.Apercu(deuxAvaries, new[] { N("inserer", ("texte", "c_")) }, avecCopie, bal);
-	            fait = Renommer(deuxAvaries, avecCopie);
+	            var homonymes = new List<Element> { Element.Depuis(Path.Combine(chaine, "a", "x.txt")), Element.Depuis(Path.Combine(chaine, "b", "x.txt")) };
+	            Moteur.Renommeur.Apercu(homonymes, new[] { N("inserer", ("texte", "c_")) }, avecCopie, bal);
+	            fait = Renommer(homonymes, avecCopie);
 	            // Both sources become c_x.txt in the same copies folder. Even with Ecraser on, the
 	            // second copy fails, and the content "A" shows the first is kept.
 	            Verifier(fait.Reussis == 1 && fait.Echecs == 1 && File.ReadAllText(Path.Combine(chaine, "copies", "c_x.txt")) == "A",
@@ -372,11 +372,11 @@ internal static class Essais
 	            Verifier(fait.Echecs == 1 && dossierDedans[0].Message.Contains("dans ce dossier"),
 	                "Copie d'un dossier dans lui-même refusée : " + dossierDedans[0].Message);
 
-	            var deuxxx = new List<Element> { Element.Depuis(Path.Combine(chaine, "n1.txt")), Element.Depuis(Path.Combine(chaine, "n2.txt")) };
-	            Moteur.Renommeur.Apercu(deuxxx, new[] { N("inserer", ("texte", "z_")) }, reg, bal);
-	            fait = Renommer(deuxxx, reg);
+	            var enDeuxFois = new List<Element> { Element.Depuis(Path.Combine(chaine, "n1.txt")), Element.Depuis(Path.Combine(chaine, "n2.txt")) };
+	            Moteur.Renommeur.Apercu(enDeuxFois, new[] { N("inserer", ("texte", "z_")) }, reg, bal);
+	            fait = Renommer(enDeuxFois, reg);
 	            File.WriteAllText(Path.Combine(chaine, "n1.txt"), "bouchon");
-	            annul = Annuler(fait.Operation, deuxxx);
+	            annul = Annuler(fait.Operation, enDeuxFois);
 	            // n1.txt now blocks the undo of z_n1. Only the n2 pair is restored, and the n1
 	            // pair stays pending: Annulee is false and one pair is left.
 	            Verifier(annul.Reussis == 1 && !fait.Operation.Annulee && fait.Operation.Paires.Count == 1,
@@ -384,7 +384,7 @@ internal static class Essais
 	            File.Delete(Path.Combine(chaine, "n1.txt"));
 	            // With the blocker gone, the same operation finishes. Its last pair is undone and
 	            // it becomes Annulee.
-	            annul = Annuler(fait.Operation, deuxxx);
+	            annul = Annuler(fait.Operation, enDeuxFois);
 	            Verifier(annul.Reussis == 1 && fait.Operation.Annulee && File.ReadAllText(Path.Combine(chaine, "n1.txt")) == "n1", "Le reste défait plus tard");
             // Un dossier qui existait avant le renommage reste après l'annulation
 	            Directory.CreateDirectory(Path.Combine(chaine, "vide"));
@@ -409,10 +409,10 @@ internal static class Essais
 	            // A top-level let run twice in one scope throws a redeclaration error. The second
 	            // file is checked so that each file gets a fresh run.
 	            var rs = N("script", ("code", "let x = nom.toUpperCase();\nnom = x;"));
-            var deuxC = new List<Element> { Element.Depuis(Path.Combine(chaine, "n1.txt")), Element.Depuis(Path.Combine(chaine, "n2.txt")) };
-            Moteur.Renommeur.Apercu(deuxC, new[] { rs }, reg, bal);
-            Verifier(deuxC[1].NouveauNom == "N2.TXT" && deuxC[1].ErreurRegle.Length == 0,
-                "Script avec « let » sur plusieurs fichiers : « " + deuxC[1].NouveauNom + " » " + deuxC[1].ErreurRegle);
+            var parScript = new List<Element> { Element.Depuis(Path.Combine(chaine, "n1.txt")), Element.Depuis(Path.Combine(chaine, "n2.txt")) };
+            Moteur.Renommeur.Apercu(parScript, new[] { rs }, reg, bal);
+            Verifier(parScript[1].NouveauNom == "N2.TXT" && parScript[1].ErreurRegle.Length == 0,
+                "Script avec « let » sur plusieurs fichiers : « " + parScript[1].NouveauNom + " » " + parScript[1].ErreurRegle);
             Verif(Essayer("sans separateur.mp3", N("reorganiser")), "sans separateur.mp3", "Réorganiser sans le séparateur : nom gardé");
             Verif(Essayer("prix en us$.txt", N("casse", ("mode", "aucun"), ("forcer", "US$"))), "prix en US$.txt", "Mot forcé qui contient un $");
 	        }

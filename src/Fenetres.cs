@@ -158,8 +158,8 @@ namespace RenommageFacile
             var entree = new TextBox { Text = texte ?? "Exemple de nom 01.txt", AcceptsReturn = true, FontFamily = new FontFamily("Cascadia Mono, Consolas"), FontSize = 14, TextWrapping = TextWrapping.NoWrap };
             var sortie = new TextBox { IsReadOnly = true, AcceptsReturn = true, FontFamily = new FontFamily("Cascadia Mono, Consolas"), FontSize = 14, TextWrapping = TextWrapping.NoWrap };
             // Une règle des caractères est posée au-dessus de chaque zone de texte.
-            var regle = Themes.Lier(new TextBlock { FontFamily = new FontFamily("Cascadia Mono, Consolas"), FontSize = 14 }, TextBlock.ForegroundProperty, "hx.Adresse");
-            var regle2 = Themes.Lier(new TextBlock { FontFamily = new FontFamily("Cascadia Mono, Consolas"), FontSize = 14 }, TextBlock.ForegroundProperty, "hx.Adresse");
+            var regleEntree = Themes.Lier(new TextBlock { FontFamily = new FontFamily("Cascadia Mono, Consolas"), FontSize = 14 }, TextBlock.ForegroundProperty, "hx.Adresse");
+            var regleSortie = Themes.Lier(new TextBlock { FontFamily = new FontFamily("Cascadia Mono, Consolas"), FontSize = 14 }, TextBlock.ForegroundProperty, "hx.Adresse");
             var position = Boites.Texte("", 12.5, false, "hx.Doux");
             var parLigne = new CheckBox { Content = "Une ligne = un nom", IsChecked = p.Reg.AnalyseParLigne };
             var auto = new CheckBox { Content = "Appliquer en direct", IsChecked = true };
@@ -182,8 +182,8 @@ namespace RenommageFacile
                 catch (Exception ex) { sortie.Text = "Erreur : " + ex.Message; }
                 // The rulers are rebuilt even after an error; the result ruler then measures the
                 // error text.
-                regle.Text = RegleCaracteres(entree.Text);
-                regle2.Text = RegleCaracteres(sortie.Text);
+                regleEntree.Text = RegleCaracteres(entree.Text);
+                regleSortie.Text = RegleCaracteres(sortie.Text);
             }
             // With "Appliquer en direct" unchecked, typing does nothing until the Appliquer button
             // is pressed.
@@ -214,14 +214,14 @@ namespace RenommageFacile
             Ligne(Boites.Texte("Texte à essayer (les règles de la fenêtre principale lui sont appliquées)", 12.5, true, "hx.Doux"), 1);
             // The ruler sits in its own Auto row over the input, padded the same way as the result
             // ruler below.
-            Ligne(new Border { Padding = new Avalonia.Thickness(13, 4, 0, 0), Child = regle }, 2);
+            Ligne(new Border { Padding = new Avalonia.Thickness(13, 4, 0, 0), Child = regleEntree }, 2);
             Ligne(entree, 3);
             Ligne(Boites.Texte("Résultat", 12.5, true, "hx.Doux"), 4);
             Ligne(new DockPanel
             {
                 Children =
                 {
-                    new Border { [DockPanel.DockProperty] = Dock.Top, Padding = new Avalonia.Thickness(13, 4, 0, 0), Child = regle2 },
+                    new Border { [DockPanel.DockProperty] = Dock.Top, Padding = new Avalonia.Thickness(13, 4, 0, 0), Child = regleSortie },
                     sortie,
                 },
             }, 6);

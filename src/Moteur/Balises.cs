@@ -89,7 +89,7 @@ public sealed class Balises
     {
         Element? e = c?.Element;
         // les dates sont reçues comme objets : on n'a pas à les reparser depuis du texte formaté à la lecture
-        static string? D(object? o, string h) => o is DateTime t ? Dates.Formater(t, h, null, null) : (string?)null;
+        static string? D(object? o, string h) => o is DateTime t ? Dates.Formater(t, h, null, null) : null;
         // An explicit format applies to both the date and the hour tags. Otherwise each uses its
         // own setting.
         string df = format ?? reglages.FormatDate, tf = format ?? reglages.FormatHeure;
@@ -200,8 +200,8 @@ public sealed class Balises
         // Un retour à la ligne dans un nom de fichier serait pénible
         t = t.Replace("\r", " ").Replace("\n", " ").Replace("\0", "").Trim();
         // On ne met pas des caractères interdits dans le nom (les heures h:mm:ss deviennent h-mm-ss)
-        foreach (char bad in new[] { '\\', '/', ':', '*', '?', '"', '<', '>', '|' })
-            t = t.Replace(bad, bad == ':' ? '-' : '_');
+        foreach (char interdit in new[] { '\\', '/', ':', '*', '?', '"', '<', '>', '|' })
+            t = t.Replace(interdit, interdit == ':' ? '-' : '_');
         return t;
     }
 
@@ -584,24 +584,24 @@ public sealed class Balises
     {
         using var sr = new StreamReader(chemin);
         string? ligne, cle = null;
-        var entv = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
+        var entetes = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
         // The headers end at the first empty line.
         while ((ligne = sr.ReadLine()) != null && ligne.Length > 0)
         {
             // repliement des lignes suivantes
-            if ((ligne.StartsWith(' ') || ligne.StartsWith('\t')) && cle != null) { entv[cle] += " " + ligne.Trim(); continue; }
+            if ((ligne.StartsWith(' ') || ligne.StartsWith('\t')) && cle != null) { entetes[cle] += " " + ligne.Trim(); continue; }
             // Lines without a colon, or starting with one, are skipped. When a header repeats, the
             // last one wins.
             int i = ligne.IndexOf(':'); if (i <= 0) continue;
             cle = ligne[..i];
-            entv[cle] = ligne[(i + 1)..].Trim();
+            entetes[cle] = ligne[(i + 1)..].Trim();
         }
-        if (entv.TryGetValue("Subject", out string? su)) v["courriel_sujet"] = DecoderMime(su);
+        if (entetes.TryGetValue("Subject", out string? su)) v["courriel_sujet"] = DecoderMime(su);
         // The angle brackets are removed, leaving the display name and the address side by side.
-        if (entv.TryGetValue("From", out string? de)) v["courriel_de"] = DecoderMime(de).Replace("<", "").Replace(">", "").Trim();
+        if (entetes.TryGetValue("From", out string? de)) v["courriel_de"] = DecoderMime(de).Replace("<", "").Replace(">", "").Trim();
         // A trailing comment in parentheses is removed before parsing, and the result is converted
         // to local time.
-        if (entv.TryGetValue("Date", out string? d) && DateTimeOffset.TryParse(Regex.Replace(d, @"\s*\(.*\)$", ""), CultureInfo.InvariantCulture, DateTimeStyles.None, out DateTimeOffset dt))
+        if (entetes.TryGetValue("Date", out string? d) && DateTimeOffset.TryParse(Regex.Replace(d, @"\s*\(.*\)$", ""), CultureInfo.InvariantCulture, DateTimeStyles.None, out DateTimeOffset dt))
             v["courriel_date"] = dt.LocalDateTime;
     }
 

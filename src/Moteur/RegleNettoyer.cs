@@ -130,7 +130,7 @@ public sealed class RegleNettoyer : Regle
         {
             int cp = char.ConvertToUtf32(s, i);
             // A pair stands for one code point and is copied or dropped as a whole.
-            bool pairRestante = char.IsSurrogatePair(s, i);
+            bool paire = char.IsSurrogatePair(s, i);
             bool emoji = cp is >= 0x1F000 and <= 0x1FAFF      // émojis modernes et drapeaux
                          || cp is >= 0x2600 and <= 0x27BF      // symboles divers
                          || cp is >= 0x2300 and <= 0x23FF      // symboles techniques
@@ -138,9 +138,9 @@ public sealed class RegleNettoyer : Regle
                          || cp is 0xFE0F                       // sélecteur de présentation
                          || cp is 0x200D                       // collage d'émojis
                          || cp is >= 0xE0020 and <= 0xE007F;
-            if (!emoji) sb.Append(s, i, pairRestante ? 2 : 1);
+            if (!emoji) sb.Append(s, i, paire ? 2 : 1);
             // Skips the low half already handled with its pair.
-            if (pairRestante) i++;
+            if (paire) i++;
         }
         return sb.ToString();
     }

@@ -530,7 +530,7 @@ public static class Renommeur
             return res;
         }
 
-        var op2 = new Operation { Sorte = "annulation" };
+        var annulation = new Operation { Sorte = "annulation" };
 
         // On remonte l'opération dans l'autre sens
         var inverse = op.Paires.AsEnumerable().Reverse().ToList();
@@ -568,7 +568,7 @@ public static class Renommeur
                 // The old parent folder is recreated if it was removed since.
                 Directory.CreateDirectory(Path.GetDirectoryName(p[0])!);
                 Deplacer(source, p[0], dossier);
-                op2.Paires.Add(new[] { p[1], p[0] });
+                annulation.Paires.Add(new[] { p[1], p[0] });
                 res.Reussis++;
                 if (elements != null)
                 {
@@ -609,9 +609,9 @@ public static class Renommeur
         // the same operation retries just those.
         if (restant.Count == 0) op.Annulee = true;
         else { restant.Reverse(); op.Paires = restant; }
-        Historique.Ajouter(op2);
+        Historique.Ajouter(annulation);
         Historique.Enregistrer();
-        res.Operation = op2;
+        res.Operation = annulation;
         return res;
     }
 
