@@ -444,8 +444,7 @@ public sealed class FenetrePrincipale : Window
         foreach (var c in Grille.Columns.Where(c => (string?)c.Tag != "Coche"))
         {
             var mi = new MenuItem { Header = c.Header, ToggleType = MenuItemToggleType.CheckBox, IsChecked = c.IsVisible };
-            var col = c;
-            mi.Click += (_, _) => { col.IsVisible = !col.IsVisible; mi.IsChecked = col.IsVisible; };
+            mi.Click += (_, _) => { c.IsVisible = !c.IsVisible; mi.IsChecked = c.IsVisible; };
             menuColonnes.Items.Add(mi);
         }
 
@@ -552,9 +551,8 @@ public sealed class FenetrePrincipale : Window
         foreach (var (id, nom) in Themes.Liste)
         {
             var m = new MenuItem { Header = nom, ToggleType = MenuItemToggleType.Radio, GroupName = "theme", IsChecked = Reg.Theme == id };
-            var ident = id;
             // The chosen theme is saved at once, not only at closing.
-            m.Click += (_, _) => { Reg.Theme = ident; Themes.Appliquer(ident); Reg.Enregistrer(); };
+            m.Click += (_, _) => { Reg.Theme = id; Themes.Appliquer(id); Reg.Enregistrer(); };
             themes.Items.Add(m);
         }
         var dessus = new MenuItem { Header = "Toujours au premier _plan", ToggleType = MenuItemToggleType.CheckBox, IsChecked = Reg.PremierPlan };
@@ -1333,9 +1331,7 @@ public sealed class FenetrePrincipale : Window
                     Header = morceaux[^1],
                     InputGesture = n <= 9 && !suite ? new KeyGesture(Key.D0 + n, KeyModifiers.Control) : null
                 };
-                string c = chemin;
-                string nn = nom;
-                item.Click += (_, _) => ChargerPrereglage(c, suite, nn);
+                item.Click += (_, _) => ChargerPrereglage(chemin, suite, nom);
                 cible.Add(item);
             }
             if (n == 0)
