@@ -331,20 +331,11 @@ public static class Renommeur
                         throw new IOException("Un dossier porte déjà ce nom (un dossier n'est jamais remplacé)");
                     if (!reglages.Ecraser)
                         throw new IOException("Un fichier porte déjà ce nom");
-                    if (reglages.ConfirmerEcrasement && confirmerEcrasement != null && !confirmerEcrasement(cible))
-                        throw new IOException("Remplacement refusé");
-                    if (reglages.CorbeillePourEcrases) Jeter(cible, true);
-                    else { corbeille = Provisoire(cible); File.Move(cible, corbeille); }
+                    corbeille = Ecarter(cible, reglages, confirmerEcrasement);
                 }
 
                 Deplacer(source, cible, e.EstDossier);
-                if (corbeille != null)
-                {
-                    // If the backup cannot be deleted, the rename stays done and only a note is
-                    // added.
-                    try { File.Delete(corbeille); }
-                    catch { res.Erreurs.Add(Path.GetFileName(cible) + " : l'ancien fichier est resté sous le nom " + Path.GetFileName(corbeille)); }
-                }
+                EffacerEcarte(corbeille, cible, res);
 
                 string avant = e.Chemin;
                 op.Paires.Add(new[] { avant, cible });
@@ -419,6 +410,38 @@ public static class Renommeur
     }
 
     /// <summary>
+    /// Écarte le fichier qui va être remplacé : à la corbeille, ou sous un nom provisoire, rendu
+    /// pour être effacé après ou remis en cas d'échec.
+    /// </summary>
+    private static string? Ecarter(string cible, Reglages reglages, Func<string, bool>? confirmerEcrasement)
+    {
+        if (reglages.ConfirmerEcrasement && confirmerEcrasement != null && !confirmerEcrasement(cible))
+            throw new IOException("Remplacement refusé");
+        if (reglages.CorbeillePourEcrases) { Jeter(cible, true); return null; }
+        string corbeille = Provisoire(cible);
+        File.Move(cible, corbeille);
+        return corbeille;
+    }
+
+    /// <summary>Efface l'ancien fichier écarté, une fois le nouveau en place.</summary>
+    private static void EffacerEcarte(string? corbeille, string cible, Resultat res)
+    {
+        if (corbeille == null) return;
+        // If the backup cannot be deleted, the new file stays and only a note is added.
+        try { File.Delete(corbeille); }
+        catch { res.Erreurs.Add(Path.GetFileName(cible) + " : l'ancien fichier est resté sous le nom " + Path.GetFileName(corbeille)); }
+    }
+
+    /// <summary>Enlève les dossiers créés par l'opération, une fois vides.</summary>
+    private static void EnleverDossiersCrees(Operation op)
+    {
+        // Longest path first, so a child folder is removed before its parent. Only empty folders
+        // go.
+        foreach (var d in op.DossiersCrees.OrderByDescending(d => d.Length))
+            try { if (Directory.Exists(d) && !Directory.EnumerateFileSystemEntries(d).Any()) Directory.Delete(d); } catch { }
+    }
+
+    /// <summary>
     /// The result is "~rf" plus 11 hex digits from a new GUID, with ".tmp" added, in the parent
     /// folder. The trailing backslash is trimmed so a folder path still yields its parent.
     /// </summary>
@@ -471,20 +494,13 @@ public static class Renommeur
                 if (File.Exists(cible))
                 {
                     if (!reglages.Ecraser || e.EstDossier) throw new IOException("Un fichier porte déjà ce nom");
-                    if (reglages.ConfirmerEcrasement && confirmerEcrasement != null && !confirmerEcrasement(cible))
-                        throw new IOException("Remplacement refusé");
                     // As in a rename, the old file is kept aside until the copy is done.
-                    if (reglages.CorbeillePourEcrases) Jeter(cible, true);
-                    else { corbeille = Provisoire(cible); File.Move(cible, corbeille); }
+                    corbeille = Ecarter(cible, reglages, confirmerEcrasement);
                 }
                 CreerDossiers(Path.GetDirectoryName(cible)!, op);
                 if (e.EstDossier) { copieDossier = true; CopierDossier(e.Chemin, cible); }
                 else File.Copy(e.Chemin, cible);
-                if (corbeille != null)
-                {
-                    try { File.Delete(corbeille); }
-                    catch { res.Erreurs.Add(Path.GetFileName(cible) + " : l'ancien fichier est resté sous le nom " + Path.GetFileName(corbeille)); }
-                }
+                EffacerEcarte(corbeille, cible, res);
                 op.Paires.Add(new[] { e.Chemin, cible });
                 e.Etat = Etat.Renomme;
                 e.Message = "Copié vers " + cible;
@@ -523,8 +539,7 @@ public static class Renommeur
                 catch (Exception ex) { res.Echecs++; res.Erreurs.Add(Path.GetFileName(p[1]) + " : " + ex.Message); }
             }
             // The folders the copy created go too, once empty.
-            foreach (var d in op.DossiersCrees.OrderByDescending(d => d.Length))
-                try { if (Directory.Exists(d) && !Directory.EnumerateFileSystemEntries(d).Any()) Directory.Delete(d); } catch { }
+            EnleverDossiersCrees(op);
             op.Annulee = true;
             Historique.Enregistrer();
             return res;
@@ -600,10 +615,7 @@ public static class Renommeur
             }
         }
 
-        // Longest path first, so a child folder is removed before its parent. Only empty folders
-        // go.
-        foreach (var d in op.DossiersCrees.OrderByDescending(d => d.Length))
-            try { if (Directory.Exists(d) && !Directory.EnumerateFileSystemEntries(d).Any()) Directory.Delete(d); } catch { }
+        EnleverDossiersCrees(op);
 
         // Only the failed pairs are kept. They are put back in forward order, so a later undo of
         // the same operation retries just those.
